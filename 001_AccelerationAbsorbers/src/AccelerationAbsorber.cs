@@ -164,6 +164,83 @@ public class AccelerationAbsorber
         fxState = new();
     }
 
+    // ── Per-step update ──────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Runs each absorber's delayed command against its power envelope, draws the power from the
+    /// vehicle's batteries and sums the vehicle totals into the global state.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext ctx)
+    {
+        if (!ctx.Updaters.TryGetTypeStateUpdater<AccelerationAbsorber, AccelerationAbsorberState,
+                AccelerationAbsorberGlobalState, EmptyStruct>(out var absorberUpdater))
+            return;
+
+        // A vehicle without batteries has no power.
+        Span<BatteryState> batteries =
+            ctx.Updaters.TryGetTypeStateUpdater<Battery, BatteryState, EmptyStruct, EmptyStruct>(out var batteryUpdater)
+                ? batteryUpdater.GetNewStates()
+                : Span<BatteryState>.Empty;
+        double tonnes = ctx.States.TotalMass * 0.001;
+        Span<AccelerationAbsorberState> newStates = absorberUpdater.GetNewStates();
+        ref AccelerationAbsorberGlobalState global = ref absorberUpdater.GlobalState;
+        global.TotalCapacityG = 0d;
+        global.TotalDeliverableG = 0d;
+        global.TotalCommandedG = 0d;
+        global.TotalPowerW = 0d;
+        global.ActiveModuleCount = 0;
+
+        foreach (AccelerationAbsorber module in absorberUpdater.Modules)
+        {
+            ref AccelerationAbsorberState state = ref newStates[module.StatesIdx];
+            global.TotalCapacityG += module.GLoadLimit;
+
+            state.Active = module.Enabled && module.PowerManager.ResourceAvailable(batteries);
+            // A disabled module's delay queue is not ticked.
+            state.TargetAbsorptionG = module.Enabled
+                ? Math.Min(module.TickDelayQueue(ctx.Step, state.LastRawG), module.GLoadLimit)
+                : 0d;
+
+            // Power drawn is BasePower + g × wattsPerG. A non-positive MaxPower is uncapped, and a
+            // zero divisor leaves the power-capped g unbounded.
+            double wattsPerG = module.PowerPerGLoad.Value() + module.PowerPerTonne.Value() * tonnes;
+            double powerCappedG = module.MaxPower.Value() <= 0f || wattsPerG == 0d
+                ? double.PositiveInfinity
+                : Math.Max(0d, (module.MaxPower.Value() - module.BasePower.Value()) / wattsPerG);
+
+            state.CommandedAbsorptionG = state.Active ? Math.Min(state.TargetAbsorptionG, powerCappedG) : 0d;
+            state.PowerLimited = state.Active && powerCappedG < module.GLoadLimit;
+            double watts = state.Active ? module.BasePower.Value() + state.CommandedAbsorptionG * wattsPerG : 0d;
+            state.ConsumedWatts = new Watts((float)watts);
+            DrawEnergy(batteries, watts * ctx.Step.DeltaTime);
+
+            double deliverableG = state.Active ? Math.Min(module.GLoadLimit, powerCappedG) : 0d;
+            if (module._effectiveDeliverableG < 0d || double.IsInfinity(deliverableG) ||
+                double.IsInfinity(module._effectiveDeliverableG))
+                module._effectiveDeliverableG = deliverableG;
+            else
+                module._effectiveDeliverableG += (deliverableG - module._effectiveDeliverableG)
+                    * (1d - Math.Exp(-ctx.Step.DeltaTime / EffectiveDeliverableTauSeconds));
+
+            if (!state.Active) continue;
+            global.TotalDeliverableG += module._effectiveDeliverableG;
+            global.TotalCommandedG += state.CommandedAbsorptionG;
+            global.TotalPowerW += watts;
+            global.ActiveModuleCount++;
+        }
+    }
+
+    /// <summary>Takes energy, in joules, from the batteries in order until it is covered.</summary>
+    private static void DrawEnergy(Span<BatteryState> batteries, double joules)
+    {
+        for (int i = 0; i < batteries.Length && joules > 0d; i++)
+        {
+            double taken = Math.Min(batteries[i].Charge, joules);
+            batteries[i].Charge -= taken;
+            joules -= taken;
+        }
+    }
+
     // ── Delay queue logic ────────────────────────────────────────────────────
 
     /// <summary>
