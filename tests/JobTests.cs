@@ -18,7 +18,7 @@ public class JobTests
     {
         Assert.IsType<GForceDataProvider>(Loader.Services.Get<IGForceDataProvider>());
         Assert.Contains("Acceleration Absorbers", Loader.Menu.Labels);
-        Assert.Contains(XmlHelper.AttributeOverrides[typeof(PartInstance), "Components"].XmlElements
+        Assert.Contains(XmlHelper.AttributeOverrides[typeof(PartInstance), "Components"]!.XmlElements
             .Cast<XmlElementAttribute>(), element => element.Type == typeof(AccelerationAbsorber.SaveData));
         var ship = new Ship(Absorber());
         Assert.Equal(1, ship.Left.Modules.Get<AccelerationAbsorber>().Length);
@@ -50,9 +50,9 @@ public class JobTests
 
         XmlAttributeOverrides overrides = XmlHelper.BuildAttributeOverrides();
         XmlHelper.BuildAttributeOverrides();
-        Assert.Single(overrides[typeof(PartTemplate), "Components"].XmlArrayItems.Cast<XmlArrayItemAttribute>(),
+        Assert.Single(overrides[typeof(PartTemplate), "Components"]!.XmlArrayItems.Cast<XmlArrayItemAttribute>(),
             item => item.Type == typeof(AccelerationAbsorber.Template));
-        Assert.Single(overrides[typeof(PartInstance), "Components"].XmlElements.Cast<XmlElementAttribute>(),
+        Assert.Single(overrides[typeof(PartInstance), "Components"]!.XmlElements.Cast<XmlElementAttribute>(),
             element => element.Type == typeof(AccelerationAbsorber.SaveData));
     }
 
