@@ -87,12 +87,9 @@ public static class PhysicsBubble
         ref KinematicMeasurements stepKinematicMeasurements) =>
         vehicleState.FeltAcceleration = stepKinematicMeasurements.AccelerationBody;
 
-    /// <summary>Moves a vehicle resting on the ground to the step's end; it feels 1 g upwards.</summary>
+    /// <summary>Measures a vehicle resting on the ground: it feels 1 g upwards.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ApplySingleSurfaceMotion(UniverseTime nextTime, VehicleUpdateState vehicleState,
-        ref KinematicMeasurements kinematicMeasurements)
-    {
-        vehicleState.Origin.Time = nextTime;
+        ref KinematicMeasurements kinematicMeasurements) =>
         kinematicMeasurements.AccelerationBody = new double3(0d, 0d, StandardGravity);
-    }
 }
