@@ -516,6 +516,7 @@ public class AccelerationAbsorber
     public override void Dispose()
     {
         _delayQueue.Clear();
+        PowerManager.Dispose();
         base.Dispose();
     }
 
