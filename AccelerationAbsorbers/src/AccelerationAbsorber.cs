@@ -133,23 +133,23 @@ public class AccelerationAbsorber
     public static void CreateComponents(Part part, PartTemplate template,
         TransformDataReference<SubPartTemplate> _instance)
     {
-        foreach (ModuleBase.TemplateDataBase tempComponent in template.Components)
+        foreach (ModuleBase.TemplateDataBase templateComponent in template.Components)
         {
-            if (tempComponent is not Template tempData) continue;
+            if (templateComponent is not Template templateData) continue;
 
-            var component = new AccelerationAbsorber(tempData.Key)
+            var component = new AccelerationAbsorber(templateData.Key)
             {
                 Parent      = part,
-                BasePower   = new Watts((float)tempData.BasePower),
-                PowerPerGLoad = new Watts((float)tempData.PowerPerGLoad),
-                PowerPerTonne = new Watts((float)tempData.PowerPerTonne),
-                MaxPower    = new Watts((float)tempData.MaxPower),
+                BasePower   = new Watts((float)templateData.BasePower),
+                PowerPerGLoad = new Watts((float)templateData.PowerPerGLoad),
+                PowerPerTonne = new Watts((float)templateData.PowerPerTonne),
+                MaxPower    = new Watts((float)templateData.MaxPower),
 
-                MaxGLoad    = double.IsFinite(tempData.MaxGLoad) && tempData.MaxGLoad > 0
-                                   ? tempData.MaxGLoad : 0.0,
-                IsGLoadUnlimited = double.IsFinite(tempData.MaxGLoad) && tempData.MaxGLoad == 0.0,
-                MinDelayMs  = double.IsFinite(tempData.MinDelayMs) ? Math.Max(0.0, tempData.MinDelayMs) : 0.0,
-                MaxDelayMs  = double.IsFinite(tempData.MaxDelayMs) ? Math.Max(0.0, tempData.MaxDelayMs) : 0.0,
+                MaxGLoad    = double.IsFinite(templateData.MaxGLoad) && templateData.MaxGLoad > 0
+                                   ? templateData.MaxGLoad : 0.0,
+                IsGLoadUnlimited = double.IsFinite(templateData.MaxGLoad) && templateData.MaxGLoad == 0.0,
+                MinDelayMs  = double.IsFinite(templateData.MinDelayMs) ? Math.Max(0.0, templateData.MinDelayMs) : 0.0,
+                MaxDelayMs  = double.IsFinite(templateData.MaxDelayMs) ? Math.Max(0.0, templateData.MaxDelayMs) : 0.0,
 
                 PowerManager = new PowerManager(part),
             };

@@ -137,8 +137,8 @@ public static class PartInfoPatch
             idBuilder.Append(module.InstanceId);
             if (ImGui.CollapsingHeader((ImString)idBuilder, flags))
             {
-                AccelerationAbsorberState s0 = stateList.States[module.StatesIdx];
-                module.DrawStateInfo(in s0);
+                AccelerationAbsorberState state = stateList.States[module.StatesIdx];
+                module.DrawStateInfo(in state);
             }
         }
     }
