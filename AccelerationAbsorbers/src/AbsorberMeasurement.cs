@@ -27,7 +27,7 @@ internal static class AbsorberMeasurement
         Span<AccelerationAbsorberState> newStates = absorberUpdater.GetNewStates();
         double3 acceleration = measurements.AccelerationBody;
         // Converts m/s² to g.
-        double totalG = acceleration.Length() / AbsorberMeasurement.StandardGravity;
+        double totalG = acceleration.Length() / StandardGravity;
         // A non-finite reading leaves the measurements, states and telemetry untouched for this
         // step.
         if (!double.IsFinite(totalG)) return;
@@ -66,8 +66,8 @@ internal static class AbsorberMeasurement
             st.AbsorbedGThisStep = commandedTotal > 0d ? absorbedTotal * commanded / commandedTotal : 0d;
 
             // Rated capacity counts every module, including inactive ones.
-            maxGLoadSum += (double)module.GLoadLimit;
-            totalPowerW += (double)st.ConsumedWatts.Value();
+            maxGLoadSum += module.GLoadLimit;
+            totalPowerW += st.ConsumedWatts.Value();
             if (st.Active)
                 ++activeModuleCount;
 
@@ -78,7 +78,7 @@ internal static class AbsorberMeasurement
                 Active = st.Active,
                 PowerLimited = st.PowerLimited,
                 CurrentlyPowerLimited = st.TargetAbsorptionG > st.CommandedAbsorptionG + 1e-6,
-                ConsumedWatts = (double)st.ConsumedWatts.Value(),
+                ConsumedWatts = st.ConsumedWatts.Value(),
                 CommandedG = st.CommandedAbsorptionG,
                 AbsorbedG = st.AbsorbedGThisStep,
                 MaxGLoad = module.GLoadLimit,
@@ -89,8 +89,8 @@ internal static class AbsorberMeasurement
 
         ref AccelerationAbsorberGlobalState global = ref absorberUpdater.GlobalState;
         // Uses the copy taken before scaling, so this is the unabsorbed value.
-        global.RawG = acceleration * (1d / AbsorberMeasurement.StandardGravity);
-        global.EffectiveG = measurements.AccelerationBody * (1d / AbsorberMeasurement.StandardGravity);
+        global.RawG = acceleration * (1d / StandardGravity);
+        global.EffectiveG = measurements.AccelerationBody * (1d / StandardGravity);
         global.AbsorbedG = absorbedTotal;
         global.AbsorbedFraction = fraction;
         global.LastIngestSimSeconds = now;

@@ -88,8 +88,7 @@ public class AccelerationAbsorbers
         // over to the next.
         ResetPowerWarning(vehicle);
 
-        double3 rawAcceleration = entry.RawG;
-        double rawG = rawAcceleration.Length();
+        double rawG = entry.RawG.Length();
         UpdatePowerWarning(entry, rawG);
 
         // The banner is drawn before the visibility check, so it still appears while the dashboard
@@ -108,10 +107,7 @@ public class AccelerationAbsorbers
         // ImGuiCond.Always would pin the window every frame, so the saved position is applied on
         // the first frame only.
         if (!_windowPositionApplied && _savedWindowPosition.HasValue)
-        {
-            float2 pos = _savedWindowPosition.Value;
-            ImGui.SetNextWindowPos(pos, ImGuiCond.Always);
-        }
+            ImGui.SetNextWindowPos(_savedWindowPosition.Value, ImGuiCond.Always);
 
         float windowWidth = 360f * ImGuiHelper.InterfaceScale;
         float availableHeight = MathF.Max(0f, ImGui.GetMainViewport().WorkSize.Y - 32f * ImGuiHelper.InterfaceScale);
@@ -144,10 +140,8 @@ public class AccelerationAbsorbers
 
     private void DrawDashboard(Vehicle vehicle, VehicleAbsorberTelemetry entry)
     {
-        double3 rawAcceleration = entry.RawG;
-        double3 effectiveAcceleration = entry.EffectiveG;
-        double rawG = rawAcceleration.Length();
-        double effectiveG = effectiveAcceleration.Length();
+        double rawG = entry.RawG.Length();
+        double effectiveG = entry.EffectiveG.Length();
         // Raw and experienced meters share one scale so their bars compare directly. At 3 g raw,
         // 1.2 g experienced fills 40%; below 1 g raw the scale stays 1 g.
         double meterMaximum = Math.Max(1.0, rawG);
@@ -177,8 +171,7 @@ public class AccelerationAbsorbers
                 // Scopes the identical "##Enabled" IDs and any repeated part labels per row.
                 ImGui.PushID(index);
 
-                bool expanded = ImGui.CollapsingHeader(row.Label, ImGuiTreeNodeFlags.None);
-                if (expanded)
+                if (ImGui.CollapsingHeader(row.Label, ImGuiTreeNodeFlags.None))
                 {
                     bool enabled = module.Enabled;
                     ConsoleWidgets.BeginRow("ENABLED");
@@ -265,7 +258,7 @@ public class AccelerationAbsorbers
 
         // Draw-list shapes do not move the cursor, so it is advanced past the bar plus item
         // spacing by hand.
-        ImGui.SetCursorScreenPos(min + new float2(0f, (height + ImGui.GetStyle().ItemSpacing.Y)));
+        ImGui.SetCursorScreenPos(min + new float2(0f, height + ImGui.GetStyle().ItemSpacing.Y));
         ConsoleStyle.PopFont();
     }
 

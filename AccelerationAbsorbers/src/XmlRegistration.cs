@@ -54,7 +54,7 @@ public static class XmlRegistration
 
         // This early return keeps repeated Apply calls from adding a second item for the template
         // type.
-        foreach (System.Xml.Serialization.XmlArrayItemAttribute existing in attributes.XmlArrayItems)
+        foreach (XmlArrayItemAttribute existing in attributes.XmlArrayItems)
         {
             if (existing.Type == typeof(AccelerationAbsorber.Template))
             {
@@ -64,7 +64,7 @@ public static class XmlRegistration
 
         // "AccelerationAbsorber" is the element name the template is read under inside Components.
         attributes.XmlArrayItems.Add(
-            new System.Xml.Serialization.XmlArrayItemAttribute(
+            new XmlArrayItemAttribute(
                 "AccelerationAbsorber",
                 typeof(AccelerationAbsorber.Template)));
     }
@@ -81,7 +81,7 @@ public static class XmlRegistration
         }
 
         // Same dedupe as the template path, keyed on the SaveData type.
-        foreach (System.Xml.Serialization.XmlElementAttribute existing in attributes.XmlElements)
+        foreach (XmlElementAttribute existing in attributes.XmlElements)
         {
             if (existing.Type == typeof(AccelerationAbsorber.SaveData))
             {
@@ -90,6 +90,6 @@ public static class XmlRegistration
         }
 
         attributes.XmlElements.Add(
-            new System.Xml.Serialization.XmlElementAttribute("AccelerationAbsorberData", typeof(AccelerationAbsorber.SaveData)));
+            new XmlElementAttribute("AccelerationAbsorberData", typeof(AccelerationAbsorber.SaveData)));
     }
 }
