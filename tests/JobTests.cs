@@ -8,13 +8,13 @@ using static AccelerationAbsorbers.Tests.Game;
 
 namespace AccelerationAbsorbers.Tests;
 
-/// <summary>One test a job of ../shared/JOBS.md, through the patched stand-in game.</summary>
+/// <summary>One test per job the mod offers, through the patched stand-in game.</summary>
 public class JobTests
 {
     private const double G = PhysicsBubble.StandardGravity;
 
     [Fact]
-    public void Job01_StartRegistersAndPatches_UnloadSavesPendingPositionAndRemovesMenuItem()
+    public void StartRegistersAndPatches_UnloadSavesPendingPositionAndRemovesMenuItem()
     {
         Assert.IsType<GForceDataProvider>(Loader.Services.Get<IGForceDataProvider>());
         Assert.Contains("Acceleration Absorbers", Loader.Menu.Labels);
@@ -35,7 +35,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job02_PartXmlBecomesTemplateBesideTheGamesOwn_RegistrationNotRepeated()
+    public void PartXmlBecomesTemplateBesideTheGamesOwn_RegistrationNotRepeated()
     {
         PartTemplate template = PartTemplate.Load(WritePart("<Battery Capacity=\"5\"/><AccelerationAbsorber " +
             "MaxGLoad=\"7.5\" MinDelayMs=\"10\" MaxDelayMs=\"20\"><BasePower W=\"1\"/><PowerPerGLoad W=\"2\"/>" +
@@ -57,7 +57,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job03_OneAbsorberPerTemplate_ZeroMaxGLoadUnlimited_NegativeIsZero_BadDelaysZero()
+    public void OneAbsorberPerTemplate_ZeroMaxGLoadUnlimited_NegativeIsZero_BadDelaysZero()
     {
         var ship = new Ship("<AccelerationAbsorber MaxGLoad=\"0\" MinDelayMs=\"-5\" MaxDelayMs=\"NaN\"/>" +
             "<AccelerationAbsorber MaxGLoad=\"-3\"/>");
@@ -72,7 +72,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job04_CommandFollowsGAfterTheDelay_PowerIsDrawnFromTheBattery()
+    public void CommandFollowsGAfterTheDelay_PowerIsDrawnFromTheBattery()
     {
         var ship = new Ship(Absorber());
         for (int i = 0; i < 5; i++) ship.Step(2d);
@@ -96,7 +96,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job05_BodyAccelerationIsCutByTheAbsorbedShare_SplitByCommand_InFlightAndOnTheGround()
+    public void BodyAccelerationIsCutByTheAbsorbedShare_SplitByCommand_InFlightAndOnTheGround()
     {
         // Rated 1 g and 2 g on each part: 6 g commanded against 12 g.
         var ship = new Ship(Absorber(maxG: 1d) + Absorber(maxG: 2d));
@@ -115,7 +115,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job06_ThrottleSolveIsRaisedByTheDeliverableG_OnlyDuringTheSolve()
+    public void ThrottleSolveIsRaisedByTheDeliverableG_OnlyDuringTheSolve()
     {
         var ship = new Ship(Absorber());
         FlightComputer computer = ship.State.FlightComputer;
@@ -131,7 +131,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job07_DashboardRows_MenuToggle_WarningHysteresis_BannerWhileHidden()
+    public void DashboardRows_MenuToggle_WarningHysteresis_BannerWhileHidden()
     {
         var ship = new Ship(Absorber());
         object mod = NewMod(out ModLoader loader);
@@ -162,7 +162,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job08_WindowPositionSavedAfterHalfASecondStill_RestoredOnNextStart_BadFileIgnored()
+    public void WindowPositionSavedAfterHalfASecondStill_RestoredOnNextStart_BadFileIgnored()
     {
         var ship = new Ship(Absorber());
         ship.Step(1d);
@@ -186,7 +186,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job09_PartInfoShowsOneHeaderPerAbsorberWithItsState()
+    public void PartInfoShowsOneHeaderPerAbsorberWithItsState()
     {
         var ship = new Ship(Absorber(maxPower: 1100d) + Absorber(maxG: 0d));
         for (int i = 0; i < 10; i++) ship.Step(2d);
@@ -200,7 +200,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_EnabledCheckboxesToggleTheAbsorberOnEverySymmetryCounterpart()
+    public void EnabledCheckboxesToggleTheAbsorberOnEverySymmetryCounterpart()
     {
         var ship = new Ship(Absorber());
         ship.Step(1d);
@@ -217,7 +217,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_SaveDataWritesEachAbsorbersActiveFlag()
+    public void SaveDataWritesEachAbsorbersActiveFlag()
     {
         var ship = new Ship(Absorber() + Absorber());
         ship.Module(ship.Left).SetEnabled(false);
@@ -230,7 +230,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job12_ProviderGivesTheLatestSnapshot_NoneBeforeAPublishOrWhenStale()
+    public void ProviderGivesTheLatestSnapshot_NoneBeforeAPublishOrWhenStale()
     {
         var provider = Loader.Services.Get<IGForceDataProvider>();
         var ship = new Ship(Absorber());
@@ -249,7 +249,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job13_FlowUiDrawsThroughThePowerManager_RecreationKeepsShowFlow()
+    public void FlowUiDrawsThroughThePowerManager_RecreationKeepsShowFlow()
     {
         var ship = new Ship(Absorber());
         AccelerationAbsorber module = ship.Module(ship.Left);
